@@ -6,7 +6,7 @@ namespace WeatherPC.Art;
 internal sealed record Look
 {
     /// <summary>Gradient stops from the top of the sky to the horizon, as t (0 = top .. 1 = horizon).</summary>
-    public required (float t, Rgb c)[] Sky { get; init; }
+    public required (float At, Rgb Color)[] Sky { get; init; }
     /// <summary>
     /// Zero for clear skies and fog, so the cloud colours are left at their default black there.
     /// </summary>
@@ -37,7 +37,7 @@ internal sealed record Look
     /// <summary>
     /// The last stop is always the horizon colour, since every stop list in For ends at t = 1.
     /// </summary>
-    public Rgb Horizon => Sky[^1].c;
+    public Rgb Horizon => Sky[^1].Color;
 
     /// <summary>
     /// Parses each hex string into an Rgb, keeping the t values and their order as given.

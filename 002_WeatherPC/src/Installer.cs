@@ -13,7 +13,7 @@ namespace WeatherPC;
 /// </summary>
 static class Installer
 {
-    const string AppName = "SkyTale";
+    internal const string AppName = "SkyTale";
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SkyTale";
 
@@ -197,6 +197,30 @@ static class Installer
         catch (IOException)
         {
         }
+    }
+
+    /// <summary>
+    /// The single-file copy installs itself: carry over a legacy install, stop a running copy,
+    /// copy the exe into the install folder, register it, then start the installed exe.
+    /// </summary>
+    public static void InstallAndLaunch(bool? autoStart = null)
+    {
+        bool update = IsInstalled || HasLegacy;
+        bool? legacyAutoStart = MigrateLegacy();
+
+        // The running installed exe cannot be overwritten until it has quit.
+        SingleInstance.RequestExitAndWait(TimeSpan.FromSeconds(15), AppName);
+        Directory.CreateDirectory(AppPaths.InstallDir);
+        File.Copy(Environment.ProcessPath!, AppPaths.InstalledExe, overwrite: true);
+
+        AutoStart = autoStart ?? legacyAutoStart ?? true;
+        // The program works without a shortcut, so a missing WScript.Shell is only logged.
+        try { CreateShortcut(); }
+        catch (COMException ex) { Log.Error("สร้าง shortcut ใน Start menu ไม่ได้", ex); }
+        RegisterUninstaller();
+
+        Process.Start(AppPaths.InstalledExe, update ? "--updated" : "--installed");
+        Log.Info($"{(update ? "อัปเดต" : "ติดตั้ง")} SkyTale ที่ {AppPaths.InstallDir} แล้ว (เริ่มพร้อม Windows: {(AutoStart ? "เปิด" : "ปิด")})");
     }
 
     public static void RunUninstall()

@@ -58,7 +58,7 @@ static class Program
         string? notice = args.Contains("--installed") ? "ติดตั้งเรียบร้อย — wallpaper จะเปลี่ยนตามสภาพอากาศให้เอง คลิกขวาที่ไอคอนนี้เพื่อดูเมนู"
                        : args.Contains("--updated") ? "อัปเดตเป็นเวอร์ชันใหม่แล้ว"
                        : null;
-        Application.Run(new TrayApp(instance, categoryOverride: category, startupNotice: notice));
+        Application.Run(new TrayApp(instance, forcedCategory: category, startupMessage: notice));
         return 0;
     }
 }

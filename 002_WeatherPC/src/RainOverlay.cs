@@ -60,7 +60,7 @@ internal sealed class RainOverlay : IDisposable
         protected override void WndProc(ref WF.Message m)
         {
             // no background erase
-            if (m.Msg == 0x0014) { m.Result = 1; return; }             // WM_ERASEBKGND
+            if (m.Msg == 0x0014) { m.Result = (IntPtr)1; return; }             // WM_ERASEBKGND
             base.WndProc(ref m);
         }
     }

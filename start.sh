@@ -1,0 +1,7 @@
+#!/bin/bash
+# Starts the tray program here, under Mono, with the stand-ins of stubs/: bash start.sh [flags]
+set -e
+cd "$(dirname "$0")"
+source stubs/env.sh
+dotnet build 002_WeatherPC -nologo -v q -c Release
+exec mono 002_WeatherPC/bin/Release/net48/SkyTale.exe "$@"
