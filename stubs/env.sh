@@ -3,7 +3,7 @@
 # Xvfb (with the trayer tray host) when there is no display, and the web services stand-in.
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 packages="mono-runtime mono-devel libmono-system-windows-forms4.0-cil libmono-system-net-http4.0-cil
-  libgdiplus xvfb xauth trayer ca-certificates-mono openssl curl gcc"
+  libgdiplus xvfb xauth trayer xdotool fonts-thai-tlwg ca-certificates-mono openssl curl gcc"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null || return 1
 fi
@@ -20,7 +20,7 @@ export MONO_PATH="$stubs/bin" LD_LIBRARY_PATH="$stubs/bin${LD_LIBRARY_PATH:+:$LD
 
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:${XVFB_DISPLAY:-77}
-  if ! [ -e "/tmp/.X11-unix/X${DISPLAY#:}" ]; then
+  if ! xdotool getdisplaygeometry >/dev/null 2>&1; then
     Xvfb "$DISPLAY" -screen 0 "${XVFB_SCREEN:-1280x720x24}" >/dev/null 2>&1 &
     sleep 1
     trayer --edge bottom --align right --widthtype request --height 24 >/dev/null 2>&1 &

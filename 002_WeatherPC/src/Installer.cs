@@ -214,9 +214,9 @@ static class Installer
         File.Copy(Environment.ProcessPath!, AppPaths.InstalledExe, overwrite: true);
 
         AutoStart = autoStart ?? legacyAutoStart ?? true;
-        // The program works without a shortcut, so a missing WScript.Shell is only logged.
+        // The program works without a shortcut, so a missing WScript.Shell (or no COM at all) is only logged.
         try { CreateShortcut(); }
-        catch (COMException ex) { Log.Error("สร้าง shortcut ใน Start menu ไม่ได้", ex); }
+        catch (Exception ex) when (ex is COMException or NotImplementedException) { Log.Error("สร้าง shortcut ใน Start menu ไม่ได้", ex); }
         RegisterUninstaller();
 
         Process.Start(AppPaths.InstalledExe, update ? "--updated" : "--installed");

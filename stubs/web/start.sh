@@ -10,7 +10,7 @@ url="https://api.open-meteo.com/v1/forecast?latitude=0&longitude=0"
 curl -sf "$url" >/dev/null 2>&1 && exit 0
 
 mkdir -p "$dir"
-cp -n "$here"/data/*.json "$dir"/
+cp "$here"/data/*.json "$dir"/
 if [ ! -f "$dir/ca.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=SkyTale web stand-in CA" \
     -keyout "$dir/ca.key" -out "$dir/ca.crt" 2>/dev/null
