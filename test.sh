@@ -6,6 +6,8 @@ export XVFB_DISPLAY=78 XVFB_SCREEN=480x270x24
 unset DISPLAY
 source stubs/env.sh
 dotnet build tests -nologo -v q
-# The program's files and Mono's registry go to a throwaway home.
+# The program's files, its lock and Mono's registry go to a throwaway home.
 home=$(mktemp -d)
-DOTNET_CLI_HOME=$HOME HOME=$home dotnet test tests --no-build -nologo
+trap 'rm -rf "$home"' EXIT
+mkdir "$home/tmp"
+DOTNET_CLI_HOME=$HOME HOME=$home TMPDIR=$home/tmp dotnet test tests --no-build -nologo

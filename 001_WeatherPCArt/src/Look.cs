@@ -5,7 +5,7 @@ namespace WeatherPC.Art;
 /// <summary>Everything the renderer needs: what the sky, clouds and land look like under one sky.</summary>
 internal sealed record Look
 {
-    /// <summary>Gradient stops from the top of the sky to the horizon, as t (0 = top .. 1 = horizon).</summary>
+    /// <summary>Gradient stops from the top of the sky to the horizon, At 0 = top .. 1 = horizon.</summary>
     public required (float At, Rgb Color)[] Sky { get; init; }
     /// <summary>
     /// Zero for clear skies and fog, so the cloud colours are left at their default black there.

@@ -1,16 +1,17 @@
 #!/bin/bash
 # Starts the stand-in for the four web services (server.py) on 127.0.0.1:443 under their real
 # host names: a throwaway CA and certificate (trusted for Mono too), the names in /etc/hosts, and
-# the server, reading a copy of data/ in $WEB_STUB_DATA (default /tmp/skytale-web). Idempotent; run as root.
+# the server, reading a copy of data/ (laid anew on each call) in $WEB_STUB_DATA (default
+# /tmp/skytale-web). Idempotent; run as root.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 dir=${WEB_STUB_DATA:-/tmp/skytale-web}
 names="ipwho.is ipapi.co geocoding-api.open-meteo.com api.open-meteo.com"
 url="https://api.open-meteo.com/v1/forecast?latitude=0&longitude=0"
-curl -sf "$url" >/dev/null 2>&1 && exit 0
-
 mkdir -p "$dir"
 cp "$here"/data/*.json "$dir"/
+curl -sf "$url" >/dev/null 2>&1 && exit 0
+
 if [ ! -f "$dir/ca.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=SkyTale web stand-in CA" \
     -keyout "$dir/ca.key" -out "$dir/ca.crt" 2>/dev/null
