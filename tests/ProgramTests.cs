@@ -17,6 +17,7 @@ public class ProgramTests
         Assert.True(second.WaitForExit(30_000));
         Assert.Equal(0, second.ExitCode);
         Assert.False(first.HasExited);
+        Assert.DoesNotContain("ส่งสัญญาณ show", app.Log);   // the first one was listening
 
         SingleInstance.RequestExitAndWait(TimeSpan.FromSeconds(30), Installer.AppName);
         Assert.True(first.WaitForExit(5_000));
