@@ -27,7 +27,7 @@ def network_of(address):
     return next((n for n in load("networks.json") if ip in ipaddress.ip_network(n["network"])), None)
 
 
-def sun(lat, lon, t):
+def sun(t):
     """NOAA: declination and equation of time (minutes) at a UTC time, as in Solar.cs."""
     hours = t.hour + t.minute / 60 + t.second / 3600
     g = 2 * math.pi / 365 * (t.timetuple().tm_yday - 1 + (hours - 12) / 24)
@@ -39,7 +39,7 @@ def sun(lat, lon, t):
 
 
 def elevation(lat, lon, t):
-    decl, eq = sun(lat, lon, t)
+    decl, eq = sun(t)
     hours = t.hour + t.minute / 60 + t.second / 3600
     ha = math.radians((hours * 60 + eq + 4 * lon) / 4 - 180)
     la = math.radians(lat)
@@ -50,7 +50,7 @@ def elevation(lat, lon, t):
 def rise_set(lat, lon, midnight_utc):
     """Sunrise and sunset (unix seconds) of the UTC day that starts at midnight_utc."""
     noon = datetime.fromtimestamp(midnight_utc + 43200, timezone.utc)
-    decl, eq = sun(lat, lon, noon)
+    decl, eq = sun(noon)
     la = math.radians(lat)
     c = math.cos(math.radians(90.833)) / (math.cos(la) * math.cos(decl)) - math.tan(la) * math.tan(decl)
     ha = math.degrees(math.acos(max(-1, min(1, c))))

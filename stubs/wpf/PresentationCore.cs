@@ -13,13 +13,13 @@ namespace System.Windows
 {
     public class UIElement : Visual
     {
-        public bool IsHitTestVisible { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public bool ClipToBounds { get { throw Wpf.None(); } set { throw Wpf.None(); } }
+        public bool IsHitTestVisible { set { throw Wpf.None(); } }
+        public bool ClipToBounds { set { throw Wpf.None(); } }
     }
 
     public abstract class PresentationSource
     {
-        public Visual RootVisual { get { throw Wpf.None(); } set { throw Wpf.None(); } }
+        public Visual RootVisual { set { throw Wpf.None(); } }
     }
 
     static class Wpf
@@ -33,13 +33,13 @@ namespace System.Windows.Interop
     public struct HwndSourceParameters
     {
         public HwndSourceParameters(string name) { throw Wpf.None(); }
-        public IntPtr ParentWindow { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public int WindowStyle { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public int ExtendedWindowStyle { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public int PositionX { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public int PositionY { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public int Width { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public int Height { get { throw Wpf.None(); } set { throw Wpf.None(); } }
+        public IntPtr ParentWindow { set { throw Wpf.None(); } }
+        public int WindowStyle { set { throw Wpf.None(); } }
+        public int ExtendedWindowStyle { set { throw Wpf.None(); } }
+        public int PositionX { set { throw Wpf.None(); } }
+        public int PositionY { set { throw Wpf.None(); } }
+        public int Width { set { throw Wpf.None(); } }
+        public int Height { set { throw Wpf.None(); } }
     }
 
     public class HwndSource : PresentationSource, IDisposable
@@ -57,8 +57,6 @@ namespace System.Windows.Media
     public class Visual
     {
         protected void AddVisualChild(Visual child) { throw Wpf.None(); }
-        protected virtual int VisualChildrenCount { get { throw Wpf.None(); } }
-        protected virtual Visual GetVisualChild(int index) { throw Wpf.None(); }
     }
 
     public class DrawingVisual : Visual
@@ -109,9 +107,9 @@ namespace System.Windows.Media
     public sealed class Pen
     {
         public Pen(Brush brush, double thickness) { throw Wpf.None(); }
-        public PenLineCap StartLineCap { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public PenLineCap EndLineCap { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public PenLineJoin LineJoin { get { throw Wpf.None(); } set { throw Wpf.None(); } }
+        public PenLineCap StartLineCap { set { throw Wpf.None(); } }
+        public PenLineCap EndLineCap { set { throw Wpf.None(); } }
+        public PenLineJoin LineJoin { set { throw Wpf.None(); } }
     }
 
     public abstract class Geometry { }
@@ -146,9 +144,9 @@ namespace System.Windows.Media.Imaging
     public sealed class BitmapImage : ImageSource
     {
         public BitmapImage() { throw Wpf.None(); }
-        public BitmapCacheOption CacheOption { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public BitmapCreateOptions CreateOptions { get { throw Wpf.None(); } set { throw Wpf.None(); } }
-        public Stream StreamSource { get { throw Wpf.None(); } set { throw Wpf.None(); } }
+        public BitmapCacheOption CacheOption { set { throw Wpf.None(); } }
+        public BitmapCreateOptions CreateOptions { set { throw Wpf.None(); } }
+        public Stream StreamSource { set { throw Wpf.None(); } }
         public void BeginInit() { throw Wpf.None(); }
         public void EndInit() { throw Wpf.None(); }
     }

@@ -10,9 +10,9 @@ namespace System.Windows
 {
     public class FrameworkElement : UIElement
     {
-        public double Width { get { throw None(); } set { throw None(); } }
-        public double Height { get { throw None(); } set { throw None(); } }
-        public Transform LayoutTransform { get { throw None(); } set { throw None(); } }
+        public double Width { set { throw None(); } }
+        public double Height { set { throw None(); } }
+        public Transform LayoutTransform { set { throw None(); } }
 
         internal static Exception None() { return new PlatformNotSupportedException("WPF is not available here"); }
     }
@@ -27,7 +27,7 @@ namespace System.Windows.Controls
 
     public abstract class Panel : FrameworkElement
     {
-        public Brush Background { get { throw None(); } set { throw None(); } }
+        public Brush Background { set { throw None(); } }
         public UIElementCollection Children { get { throw None(); } }
     }
 
@@ -39,7 +39,7 @@ namespace System.Windows.Controls
 
     public class Image : FrameworkElement
     {
-        public ImageSource Source { get { throw None(); } set { throw None(); } }
-        public Stretch Stretch { get { throw None(); } set { throw None(); } }
+        public ImageSource Source { set { throw None(); } }
+        public Stretch Stretch { set { throw None(); } }
     }
 }
