@@ -106,15 +106,16 @@ static class Installer
             string Json(string path) => path.Replace("\\", "\\\\");   // the paths are embedded in state.json
 
             // Move (not copy): images can be hundreds of MB.
+            bool moved = true;
             foreach (string item in new[] { "images", "appsettings.json", "state.json" })
             {
                 string from = Path.Combine(LegacyDir, item), to = Path.Combine(AppPaths.InstallDir, item);
                 // An item already present in the new folder wins. The legacy copy is left in place
                 // and goes when the legacy folder is deleted.
                 if (Directory.Exists(from) && !Directory.Exists(to))
-                    TryDelete(() => Directory.Move(from, to));
+                    moved &= TryDelete(() => Directory.Move(from, to));
                 else if (File.Exists(from) && !File.Exists(to))
-                    TryDelete(() => File.Move(from, to));
+                    moved &= TryDelete(() => File.Move(from, to));
             }
 
             // state.json records absolute paths, so they have to follow the move.
@@ -126,8 +127,9 @@ static class Installer
                 File.WriteAllText(AppPaths.StateFile, patched);
             }
 
-            // Delete the legacy dir last and retry while a file in it is still locked.
-            for (int attempt = 0; attempt < 10 && Directory.Exists(LegacyDir); attempt++)
+            // Delete the legacy dir last and retry while a file in it is still locked. An item that
+            // could not be moved keeps the whole folder in place.
+            for (int attempt = 0; moved && attempt < 10 && Directory.Exists(LegacyDir); attempt++)
             {
                 TryDelete(() => Directory.Delete(LegacyDir, recursive: true));
                 if (Directory.Exists(LegacyDir)) System.Threading.Thread.Sleep(500);
@@ -261,11 +263,12 @@ static class Installer
     }
 
     /// <summary>
-    /// Only IO and access errors are swallowed. Any other exception propagates to the caller.
+    /// Only IO and access errors are swallowed, and give false. Any other exception propagates to
+    /// the caller.
     /// </summary>
-    static void TryDelete(Action delete)
+    static bool TryDelete(Action delete)
     {
-        try { delete(); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        try { delete(); return true; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 }

@@ -46,7 +46,7 @@ sealed class LocationService(HttpClient http)
             if (j.TryGetProperty("success", out var ok) && ok.ValueKind == JsonValueKind.True && Http.Num(j, "latitude") is { } la && Http.Num(j, "longitude") is { } lo)
                 return new(la, lo, Http.Str(j, "city") ?? Http.Str(j, "region") ?? "?", "IP (ipwho.is)", DateTimeOffset.Now);
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) { Log.Error("ipwho.is ล้มเหลว", e); }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException && !ct.IsCancellationRequested) { Log.Error("ipwho.is ล้มเหลว", e); }
 
         // Second provider: no success flag, so the presence of both coordinates is the only check.
         try
@@ -55,7 +55,7 @@ sealed class LocationService(HttpClient http)
             if (Http.Num(j, "latitude") is { } la && Http.Num(j, "longitude") is { } lo)
                 return new(la, lo, Http.Str(j, "city") ?? Http.Str(j, "region") ?? "?", "IP (ipapi.co)", DateTimeOffset.Now);
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) { Log.Error("ipapi.co ล้มเหลว", e); }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException && !ct.IsCancellationRequested) { Log.Error("ipapi.co ล้มเหลว", e); }
 
         return null;
     }

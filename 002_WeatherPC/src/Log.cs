@@ -27,7 +27,7 @@ static class Log
 
     static void Write(string level, string message)
     {
-        // Logging must never throw; I/O failures are silently dropped.
+        // Logging must never throw; I/O and access failures are silently dropped.
         try
         {
             lock (Gate)
@@ -39,7 +39,7 @@ static class Log
                     $"{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)} {level} {message}{Environment.NewLine}");
             }
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
     /// <summary>ลบที่เก่ากว่าวันนี้ - keepDays วัน</summary>
@@ -55,6 +55,6 @@ static class Log
                 if (File.GetLastWriteTime(f) < DateTime.Now.AddDays(-keepDays))
                     File.Delete(f);
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 }

@@ -105,6 +105,9 @@ internal sealed class RainSim
         // 7 to 20 s.
         nextFlash = R(3f, 8f);
         tint = light ? WM.Color.FromRgb(232, 240, 250) : WM.Color.FromRgb(170, 186, 212);
+        // the cached brushes and pens carry the old tint
+        fills.Clear();
+        pens.Clear();
 
         var area = Screens.Sum(s => s.Width * s.Height);
         // The drop count scales with the total monitor area against a 2560×1440 reference.
@@ -325,8 +328,7 @@ internal sealed class RainSim
     private WM.Pen Pen(float alpha, float width)
     {
         // Keys are truncated to 0.01 alpha and 0.1 width. The cached pen uses the first exact
-        // values seen, and the tint is not part of the key, so pens made before a tint change stay
-        // in use.
+        // values seen; SetStyle empties the cache when the tint may change.
         var key = ((int)(alpha * 100), (int)(width * 10));
         if (!pens.TryGetValue(key, out var p))
         {

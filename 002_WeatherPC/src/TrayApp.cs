@@ -151,10 +151,11 @@ internal sealed class TrayApp : ApplicationContext
             else
             {
                 // One 60-second budget covers both the location lookup and the weather fetch, not
-                // each call separately.
+                // each call separately; after the city dialog the weather fetch gets a minute of its own.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-                var loc = await location.ResolveAsync(state, cts.Token)
-                          ?? await AskCityAsync();
+                var loc = await location.ResolveAsync(state, cts.Token);
+                var asked = loc is null;
+                loc ??= await AskCityAsync();
                 if (loc is null)
                 {
                     Log.Error("ไม่มีตำแหน่ง — คงภาพเดิมไว้", null);
@@ -163,7 +164,8 @@ internal sealed class TrayApp : ApplicationContext
                 }
                 placeName = loc.Name;
 
-                var now = await weather.GetCurrentAsync(loc.Latitude, loc.Longitude, cts.Token);
+                using var fetch = asked ? new CancellationTokenSource(TimeSpan.FromSeconds(60)) : cts;
+                var now = await weather.GetCurrentAsync(loc.Latitude, loc.Longitude, fetch.Token);
                 sunEvents = now.SunEvents;
                 category = Categories.FromWmo(now.Code, now.IsDay, out var known);
                 if (!known) Log.Info($"WMO code {now.Code} ไม่รู้จัก ใช้ {category}");
