@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Text;
 
 namespace WeatherPC;
 
@@ -24,20 +25,26 @@ sealed class SingleInstance : IDisposable
     {
         new Thread(() =>
         {
+            // One server for good: a signal sent while the one before is read waits for it.
+            NamedPipeServerStream? pipe = null;
             while (true)
             {
                 try
                 {
-                    using var pipe = new NamedPipeServerStream(PipeName(name), PipeDirection.In);
+                    pipe ??= new NamedPipeServerStream(PipeName(name), PipeDirection.In);
                     pipe.WaitForConnection();
-                    using var reader = new StreamReader(pipe);
-                    var message = reader.ReadLine();
+                    string? message;
+                    using (var reader = new StreamReader(pipe, Encoding.UTF8, true, 1024, leaveOpen: true))
+                        message = reader.ReadLine();
+                    pipe.Disconnect();
                     if (message == "show") onDuplicate();
                     else if (message == "quit") onQuit();
                 }
                 catch (IOException e)
                 {
                     Log.Error("รับสัญญาณจากโปรแกรมอื่นไม่ได้", e);
+                    pipe?.Dispose();
+                    pipe = null;
                     Thread.Sleep(1000);
                 }
             }
