@@ -3,5 +3,5 @@
 set -e
 cd "$(dirname "$0")"
 source stubs/env.sh
-dotnet build 002_WeatherPC -nologo -v q -c Release
-exec mono 002_WeatherPC/bin/Release/net48/SkyTale.exe "$@"
+dotnet build WeatherPC -nologo -v q -c Release
+exec mono WeatherPC/bin/Release/net48/SkyTale.exe "$@"
