@@ -293,7 +293,7 @@ sealed class Scene
     void Clouds()
     {
         var (lt, md, sh) = (look.CloudLight, look.CloudMid, look.CloudShade);
-        var awayFromSky = look.Sky[0].Color;
+        var skyTop = look.Sky[0].Color;
         // h is 1 up to 16:9 and more on wider screens, so rows gain clouds as the screen widens.
         float h = W / wRef;
 
@@ -306,8 +306,8 @@ sealed class Scene
                 break;
             case 2:
                 // A higher row, paler towards the sky, behind a lower one.
-                Row((int)(5 * h), 0.17f, 0.3f, 0.13f, 0.19f, lt.Lerp(awayFromSky, 0.25f),
-                    md.Lerp(awayFromSky, 0.25f), sh.Lerp(awayFromSky, 0.25f));
+                Row((int)(5 * h), 0.17f, 0.3f, 0.13f, 0.19f, lt.Lerp(skyTop, 0.25f),
+                    md.Lerp(skyTop, 0.25f), sh.Lerp(skyTop, 0.25f));
                 Row((int)(4 * h), 0.04f, 0.16f, 0.17f, 0.25f, lt, md, sh);
                 break;
             default:
@@ -423,7 +423,7 @@ sealed class Scene
                 ridge[x] = H * (level - fade * (0.65f * MathF.Sin(x * k + ph) + 0.35f * MathF.Sin(x * k2 + ph2)));
             // The pass starts a little above the highest point the ridge can reach
             // and runs down to the bottom of the canvas.
-            float shade = H * (level - fade) - 40 * u;
+            float top = H * (level - fade) - 40 * u;
 
             Rgb land = look.Land, col = land.Lerp(haze, amp), deep = col.Lerp(Rgb.Black, night ? 0.25f : 0.12f);
             // Above the ridge a soft shadow falls on what is behind it and a bright
@@ -431,7 +431,7 @@ sealed class Scene
             // lightens along the rim.
             var rim = col.Lerp(Rgb.White, night ? 0.12f : 0.22f);
             float shadowLen = 26 * u, rimW = 5 * u;
-            c.Each(0, shade, W, H,
+            c.Each(0, top, W, H,
                 (x, y, i) =>
                 {
                     float below = ridge[x] - (y + 0.5f);
@@ -448,11 +448,11 @@ sealed class Scene
                         return;
                     }
                     // Inside the ground the colour darkens with depth.
-                    float below2 = -below;
-                    var first = col.Lerp(deep, Geo.Smooth(0, H * 0.25f, below2));
+                    float depth = -below;
+                    var ground = col.Lerp(deep, Geo.Smooth(0, H * 0.25f, depth));
                     // Alpha 1 paints the ground over everything behind it, hiding the farther
                     // ranges.
-                    c.Blend(i, first.Lerp(rim, Geo.Clamp01(1 - (below2 / rimW)) * 0.8f), 1);
+                    c.Blend(i, ground.Lerp(rim, Geo.Clamp01(1 - (depth / rimW)) * 0.8f), 1);
                 });
 
             // Pines and trees stand on the ridge, smaller on the farther ranges.

@@ -95,7 +95,7 @@ static class Installer
             run.DeleteValue(LegacyName, throwOnMissingValue: false);
         Registry.CurrentUser.DeleteSubKeyTree(LegacyUninstallKey, throwOnMissingSubKey: false);
 
-        TryDelete(() => File.Delete(Path.Combine(
+        TryIO(() => File.Delete(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Programs), "weatherPC.lnk")));
 
         if (Directory.Exists(LegacyDir))
@@ -103,7 +103,7 @@ static class Installer
             Directory.CreateDirectory(AppPaths.InstallDir);
             // JSON escapes backslashes, so a path is stored with them doubled: C:\A\weatherPC
             // appears in the file as C:\\A\\weatherPC.
-            string Json(string path) => path.Replace("\\", "\\\\");   // the paths are embedded in state.json
+            string JsonEscaped(string path) => path.Replace("\\", "\\\\");   // the paths are embedded in state.json
 
             // Move (not copy): images can be hundreds of MB.
             bool moved = true;
@@ -113,9 +113,9 @@ static class Installer
                 // An item already present in the new folder wins. The legacy copy is left in place
                 // and goes when the legacy folder is deleted.
                 if (Directory.Exists(from) && !Directory.Exists(to))
-                    moved &= TryDelete(() => Directory.Move(from, to));
+                    moved &= TryIO(() => Directory.Move(from, to));
                 else if (File.Exists(from) && !File.Exists(to))
-                    moved &= TryDelete(() => File.Move(from, to));
+                    moved &= TryIO(() => File.Move(from, to));
             }
 
             // state.json records absolute paths, so they have to follow the move.
@@ -123,7 +123,7 @@ static class Installer
             {
                 // Plain text replace over the whole file, so only paths written in that escaped
                 // form are rewritten.
-                string patched = File.ReadAllText(AppPaths.StateFile).Replace(Json(LegacyDir), Json(AppPaths.InstallDir));
+                string patched = File.ReadAllText(AppPaths.StateFile).Replace(JsonEscaped(LegacyDir), JsonEscaped(AppPaths.InstallDir));
                 File.WriteAllText(AppPaths.StateFile, patched);
             }
 
@@ -131,7 +131,7 @@ static class Installer
             // could not be moved keeps the whole folder in place.
             for (int attempt = 0; moved && attempt < 10 && Directory.Exists(LegacyDir); attempt++)
             {
-                TryDelete(() => Directory.Delete(LegacyDir, recursive: true));
+                TryIO(() => Directory.Delete(LegacyDir, recursive: true));
                 if (Directory.Exists(LegacyDir)) System.Threading.Thread.Sleep(500);
             }
         }
@@ -242,12 +242,12 @@ static class Installer
         AutoStart = false;
         Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, throwOnMissingSubKey: false);
 
-        TryDelete(() => File.Delete(ShortcutPath));
+        TryIO(() => File.Delete(ShortcutPath));
         foreach (string file in new[] { AppPaths.SettingsFile, AppPaths.StateFile })
-            TryDelete(() => File.Delete(file));
-        TryDelete(() => Directory.Delete(AppPaths.LogsDir, recursive: true));
+            TryIO(() => File.Delete(file));
+        TryIO(() => Directory.Delete(AppPaths.LogsDir, recursive: true));
         if (deleteImages)
-            TryDelete(() => Directory.Delete(AppPaths.DefaultImagesDir, recursive: true));
+            TryIO(() => Directory.Delete(AppPaths.DefaultImagesDir, recursive: true));
 
         // Only the installed single-file copy removes its exe. Any other build or location leaves
         // the exe in place.
@@ -266,9 +266,9 @@ static class Installer
     /// Only IO and access errors are swallowed, and give false. Any other exception propagates to
     /// the caller.
     /// </summary>
-    static bool TryDelete(Action delete)
+    static bool TryIO(Action action)
     {
-        try { delete(); return true; }
+        try { action(); return true; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 }

@@ -85,9 +85,9 @@ internal sealed class RainSim
     /// <summary>Re-tune rate/speed/length/tint for a category and reseed drops; bits and ripples keep fading out.</summary>
     public void SetStyle(string category)
     {
-        var (main, light) = Categories.Split(category);
+        var (group, day) = Categories.Split(category);
 
-        switch (main)
+        switch (group)
         {
             case "drizzle":
                 (density, speedMul, lenMul, widthMul) = (0.45f, 0.6f, 0.55f, 0.8f);
@@ -100,11 +100,11 @@ internal sealed class RainSim
                 break;
         }
 
-        lightning = main == "thunderstorm";
+        lightning = group == "thunderstorm";
         // Every style change pushes the first flash 3 to 8 s away. After that, flashes come every
         // 7 to 20 s.
         nextFlash = R(3f, 8f);
-        tint = light ? WM.Color.FromRgb(232, 240, 250) : WM.Color.FromRgb(170, 186, 212);
+        tint = day ? WM.Color.FromRgb(232, 240, 250) : WM.Color.FromRgb(170, 186, 212);
         // the cached brushes and pens carry the old tint
         fills.Clear();
         pens.Clear();

@@ -362,8 +362,8 @@ internal sealed class TrayApp : ApplicationContext
         var cond = "";
         if (state.Category is { } cat)
         {
-            var (static_, day) = Categories.Split(cat);
-            cond = Categories.ThaiName(static_) + (day ? " (กลางวัน)" : " (กลางคืน)");
+            var (group, day) = Categories.Split(cat);
+            cond = Categories.ThaiName(group) + (day ? " (กลางวัน)" : " (กลางคืน)");
             if (state.TemperatureC is { } t && forcedCategory is null) cond += $" {t:0}°C";
             tray.Icon = IconFor(cat);
         }
