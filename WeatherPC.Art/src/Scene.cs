@@ -425,7 +425,7 @@ sealed class Scene
             // and runs down to the bottom of the canvas.
             float top = H * (level - fade) - 40 * u;
 
-            Rgb land = look.Land, col = land.Lerp(haze, amp), deep = col.Lerp(Rgb.Black, night ? 0.25f : 0.12f);
+            Rgb col = look.Land.Lerp(haze, amp), deep = col.Lerp(Rgb.Black, night ? 0.25f : 0.12f);
             // Above the ridge a soft shadow falls on what is behind it and a bright
             // rim sits on its edge; below it the ground darkens with depth and
             // lightens along the rim.

@@ -124,7 +124,7 @@ internal sealed class RainSim
     /// <summary>Respawn at a random x above its own monitor; initial spawns are scattered down the whole column instead.</summary>
     private Drop Spawn(bool initial)
     {
-        var total = Screens.Sum(s => (double)s.Width);
+        var total = Screens.Sum(s => s.Width);
         var pick = rng.NextDouble() * total;
         var si = 0;
         // The monitor is chosen in proportion to its width; the last monitor takes whatever is

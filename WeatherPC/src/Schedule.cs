@@ -4,7 +4,7 @@ namespace WeatherPC;
 sealed class Schedule(TimeSpan normal)
 {
     static readonly TimeSpan Retry = TimeSpan.FromMinutes(5);
-    const int MaxRetries = 3;
+    public const int MaxRetries = 3;
 
     public TimeSpan Normal { get; set; } = normal;
     public int Failures { get; private set; }

@@ -183,7 +183,7 @@ internal sealed class TrayApp : ApplicationContext
             // Failures is read after OnFailure, so a zero count here means the retry budget was
             // used up and the schedule went back to the normal interval.
             Log.Info(schedule.Failures > 0
-                ? $"จะลองใหม่ใน 5 นาที (ครั้งที่ {schedule.Failures}/3)"
+                ? $"จะลองใหม่ใน 5 นาที (ครั้งที่ {schedule.Failures}/{Schedule.MaxRetries})"
                 : "ลองครบแล้ว กลับไปรอบปกติ");
             // After a failed fetch the last known weather code is reused, so the picture can still
             // flip between day and night without network.
